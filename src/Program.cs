@@ -11,7 +11,7 @@ namespace BulkDataManagement
         /// <summary>
         /// Every insert path reads this shared connection string.
         /// </summary>
-        static string connectionString = "Data Source=dbserver.example\\SQLINSTANCE;Initial Catalog=BlogSamples;User ID=sa;Password=<password>";
+        static string connectionString = Environment.GetEnvironmentVariable("BULKDATA_CONNECTION") ?? "Data Source=dbserver.example\\SQLINSTANCE;Initial Catalog=BlogSamples;User ID=sa;Password=<password>";
 
         static void Main(string[] args)
         {
