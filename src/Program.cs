@@ -87,37 +87,37 @@ namespace BulkDataManagement
             // matches them by position.
             DataTable dtCustomers = new DataTable("Customers");
 
-            DataColumn FirstNameDataColumn = new DataColumn("FirstName");
-            FirstNameDataColumn.DataType = System.Type.GetType("System.String");
-            dtCustomers.Columns.Add(FirstNameDataColumn);
+            DataColumn column = new DataColumn("FirstName");
+            column.DataType = System.Type.GetType("System.String");
+            dtCustomers.Columns.Add(column);
 
-            FirstNameDataColumn = new DataColumn("LastName");
-            FirstNameDataColumn.DataType = System.Type.GetType("System.String");
-            dtCustomers.Columns.Add(FirstNameDataColumn);
+            column = new DataColumn("LastName");
+            column.DataType = System.Type.GetType("System.String");
+            dtCustomers.Columns.Add(column);
 
-            FirstNameDataColumn = new DataColumn("Address1");
-            FirstNameDataColumn.DataType = System.Type.GetType("System.String");
-            dtCustomers.Columns.Add(FirstNameDataColumn);
+            column = new DataColumn("Address1");
+            column.DataType = System.Type.GetType("System.String");
+            dtCustomers.Columns.Add(column);
 
-            FirstNameDataColumn = new DataColumn("Address2");
-            FirstNameDataColumn.DataType = System.Type.GetType("System.String");
-            dtCustomers.Columns.Add(FirstNameDataColumn);
+            column = new DataColumn("Address2");
+            column.DataType = System.Type.GetType("System.String");
+            dtCustomers.Columns.Add(column);
 
-            FirstNameDataColumn = new DataColumn("City");
-            FirstNameDataColumn.DataType = System.Type.GetType("System.String");
-            dtCustomers.Columns.Add(FirstNameDataColumn);
+            column = new DataColumn("City");
+            column.DataType = System.Type.GetType("System.String");
+            dtCustomers.Columns.Add(column);
 
-            FirstNameDataColumn = new DataColumn("State");
-            FirstNameDataColumn.DataType = System.Type.GetType("System.String");
-            dtCustomers.Columns.Add(FirstNameDataColumn);
+            column = new DataColumn("State");
+            column.DataType = System.Type.GetType("System.String");
+            dtCustomers.Columns.Add(column);
 
-            FirstNameDataColumn = new DataColumn("Country");
-            FirstNameDataColumn.DataType = System.Type.GetType("System.String");
-            dtCustomers.Columns.Add(FirstNameDataColumn);
+            column = new DataColumn("Country");
+            column.DataType = System.Type.GetType("System.String");
+            dtCustomers.Columns.Add(column);
 
-            FirstNameDataColumn = new DataColumn("ZipCode");
-            FirstNameDataColumn.DataType = System.Type.GetType("System.String");
-            dtCustomers.Columns.Add(FirstNameDataColumn);
+            column = new DataColumn("ZipCode");
+            column.DataType = System.Type.GetType("System.String");
+            dtCustomers.Columns.Add(column);
 
             // All rows are built in memory first and sent in one WriteToServer call.
             for (int nCntr = 0; nCntr < num; nCntr++)
